@@ -5,6 +5,7 @@ using System.Text;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
+using L = RenleVia.Localizer;
 
 namespace RenleVia
 {

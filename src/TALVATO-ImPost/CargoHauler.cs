@@ -49,11 +49,11 @@ namespace RenleVia
                 (halfX, halfZ) = (halfZ, halfX);
             }
 
-            Material yellow = parts.Cached("hauler.yellow", Yellow, metallic: 0.55f);
-            Material dark = parts.Cached("hauler.dark", Dark, metallic: 0.4f);
-            Material glass = parts.Cached("van.glass", Glass, metallic: 0.95f, glow: Glass * 0.5f);
-            Material flameMat = parts.Cached("courier.flame", Flame, metallic: 0.2f, glow: Flame * 12f);
-            Material beacon = parts.Cached("hauler.beacon", Beacon, metallic: 0.8f, glow: Beacon * 10f);
+            Material yellow = parts.Cached("hauler.yellow", Yellow, 0.55f);
+            Material dark = parts.Cached("hauler.dark", Dark, 0.4f);
+            Material glass = parts.Cached("van.glass", Glass, 0.95f, Glass * 0.5f);
+            Material flameMat = parts.Cached("courier.flame", Flame, 0.2f, Flame * 12f);
+            Material beacon = parts.Cached("hauler.beacon", Beacon, 0.8f, Beacon * 10f);
 
             parts.Box(root, "Hull", new Vector3(0f, 0.95f, 0f), new Vector3(halfX * 2f, 1.6f, halfZ * 2f), yellow);
             parts.Box(root, "Belly", new Vector3(0f, 0.08f, 0f), new Vector3(halfX * 2f - 0.3f, 0.16f, halfZ * 2f - 0.3f), dark);
