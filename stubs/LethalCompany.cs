@@ -115,6 +115,12 @@ public class Terminal : NetworkBehaviour
         {
             if (IsServer) __rpc_handler_4003509079(this, reader, new __RpcParams { Server = { Receive = { SenderClientId = sender } } });
         });
+        // A joining player gets the group's credits.
+        if (NetworkManager != null) NetworkManager.OnClientConnectedCallback += (id, name) => SendRpc("SyncGroupCredits", id, w =>
+        {
+            w.WriteValueSafe(groupCredits);
+            w.WriteValueSafe(numberOfItemsInDropship);
+        });
     }
 
     /// The player confirms a purchase: the credits are taken and the items go on order through

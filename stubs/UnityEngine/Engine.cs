@@ -60,30 +60,37 @@ namespace UnityEngine
             for (float t = 0f; t < seconds - 1e-4f; t += deltaTime) Frame(deltaTime);
         }
 
+        /// Unloads every object, for a new game in the same process.
+        public static void Clear()
+        {
+            foreach (var go in Object.Live.OfType<GameObject>().Where(g => g.transform.parent is null).ToList()) DestroyNow(go);
+            DestroyQueue.Clear();
+            Event.Queued.Clear();
+            InputSystem.Keyboard.current.EndFrame();
+        }
+
+        /// Destroys an object (a GameObject with its children and components): each behaviour gets
+        /// OnDisable and OnDestroy while the others are still alive, then all compare equal to null.
         internal static void DestroyNow(Object obj)
         {
             if (obj is null || obj.destroyed) return;
-            if (obj is GameObject go)
+            if (obj is Transform t) obj = t.gameObject;
+            var doomed = obj is GameObject go
+                ? go.transform.Walk().SelectMany(x => x.gameObject.components.Cast<Object>().Append(x.gameObject)).ToList()
+                : new List<Object> { obj };
+            foreach (var b in doomed.OfType<MonoBehaviour>().ToList())
             {
-                foreach (Transform child in go.transform) DestroyNow(child.gameObject);
-                foreach (var c in go.components.Where(c => !(c is Transform)).ToList()) DestroyNow(c);
-                go.transform.SetParent(null, false);
-                go.transform.destroyed = true;
-                Object.Live.Remove(go.transform);
+                if (b.isActiveAndEnabled) Call(b, "OnDisable");
+                Call(b, "OnDestroy");
             }
-            else if (obj is Component c)
+            (obj as GameObject)?.transform.SetParent(null, false);
+            foreach (var o in doomed)
             {
-                if (obj is Transform) { DestroyNow(c.gameObject); return; }
-                if (c is MonoBehaviour b)
-                {
-                    if (b.isActiveAndEnabled) Call(b, "OnDisable");
-                    Call(b, "OnDestroy");
-                }
-                c.gameObject.components.Remove(c);
-                Behaviours.Remove(c as MonoBehaviour);
+                o.destroyed = true;
+                Object.Live.Remove(o);
+                if (o is Component c && !(o is Transform)) c.gameObject.components.Remove(c);
+                if (o is MonoBehaviour b) Behaviours.Remove(b);
             }
-            obj.destroyed = true;
-            Object.Live.Remove(obj);
         }
     }
 
