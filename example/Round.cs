@@ -132,8 +132,7 @@ namespace RenleVia
             var part = new GameObject(name).transform;
             part.SetParent(parent, false);
             part.localPosition = position;
-            part.localScale = size;
-            part.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, Vector3.one) };
+            part.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, size) };
             part.gameObject.AddComponent<BoxCollider>();
             var material = new Material(Shader.Find("HDRP/Lit")) { name = "ItemShipMat" };
             material.SetColor("_BaseColor", new Color(0.4f, 0.4f, 0.4f));

@@ -113,13 +113,12 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        readonly string source;
+        public ManualLogSource(string sourceName) { source = sourceName; }
 
-        void Log(string level, object data) => Debug.Log($"[{level,-7}:{SourceName,10}] {data}");
+        void Log(string level, object data) => Debug.Log($"[{level,-7}:{source,10}] {data}");
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }

@@ -115,15 +115,12 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => connected;
         public CustomMessagingManager CustomMessagingManager { get; private set; }
 
         /// Raised on the host when a player joins, with the client id and the name it joined with.
         public event Action<ulong, string> OnClientConnectedCallback;
-        public event Action<ulong> OnClientDisconnectCallback;
 
         readonly List<ulong> connected = new List<ulong>();
         readonly Dictionary<ulong, Stream> peers = new Dictionary<ulong, Stream>();
@@ -140,7 +137,7 @@ namespace Unity.Netcode
         /// Starts as host; with a port, players on this machine can join it there.
         public bool StartHost(int port = 0)
         {
-            IsServer = IsClient = true;
+            IsServer = true;
             connected.Add(LocalClientId = ServerClientId);
             if (port <= 0) return true;
             listener = new TcpListener(IPAddress.Loopback, port);
@@ -155,7 +152,6 @@ namespace Unity.Netcode
             var stream = new TcpClient("127.0.0.1", port).GetStream();
             WriteFrame(stream, playerName, new byte[0]);
             ReadFrame(stream, out _, out var id);
-            IsClient = true;
             LocalClientId = BitConverter.ToUInt64(id, 0);
             peers[ServerClientId] = stream;
             new Thread(() => ReadLoop(ServerClientId, stream)) { IsBackground = true }.Start();
@@ -199,7 +195,6 @@ namespace Unity.Netcode
                     peers.Remove(sender);
                     connected.Remove(sender);
                     Debug.Log(IsServer ? $"[Netcode] Client {sender} left." : "[Netcode] The host is gone.");
-                    OnClientDisconnectCallback?.Invoke(sender);
                 });
             }
         }

@@ -52,7 +52,7 @@ namespace UnityEngine
         public TextAnchor alignment;
         public bool wordWrap, richText;
         public TextClipping clipping;
-        public RectOffset border = new RectOffset(), padding = new RectOffset();
+        public RectOffset border = new RectOffset();
 
         public GUIStyle() { }
 
@@ -68,7 +68,6 @@ namespace UnityEngine
             richText = other.richText;
             clipping = other.clipping;
             border = other.border;
-            padding = other.padding;
         }
 
         static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };

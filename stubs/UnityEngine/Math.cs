@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3
@@ -81,8 +80,6 @@ namespace UnityEngine
 
         public static Quaternion Euler(float x, float y, float z) =>
             Axis(Vector3.up, y) * Axis(Vector3.right, x) * Axis(Vector3.forward, z);
-
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
@@ -205,7 +202,6 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
         public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;

@@ -152,8 +152,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public int childCount => Children.Count;
+        public Transform parent => parentTransform;
 
         public Vector3 position
         {

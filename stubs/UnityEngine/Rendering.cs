@@ -84,10 +84,8 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => properties[name] = value;
         public void SetColor(string name, Color value) => properties[name] = value;
         public void SetTexture(string name, Texture2D value) => properties[name] = value;
-        public object GetProperty(string name) => properties.TryGetValue(name, out var v) ? v : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture2D : Object
@@ -104,7 +102,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
