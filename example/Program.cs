@@ -53,7 +53,8 @@ namespace RenleVia
                 case "type": GUI.Type(rest); break;
                 case "click": GUI.Click(int.Parse(words[1])); break;
                 case "screen":
-                    foreach (var item in GUI.Screen) Console.WriteLine("  " + item);
+                    foreach (var item in GUI.Screen) Console.WriteLine("  " + item.ToString().Replace("\n", "\n  "));
+                    if (round.Player.disableMoveInput) Console.WriteLine("(a screen holds the input: the player can't walk or look around)");
                     return;
                 case "interact":
                     var trigger = round.Dropship != null ? round.Dropship.triggerScript : null;
