@@ -130,16 +130,22 @@ public class Terminal : NetworkBehaviour
         int cost = items.Sum(i => buyableItemsList[i].creditsWorth * (itemSalesPercentages?[i] ?? 100) / 100);
         if (cost > groupCredits) return false;
         groupCredits -= cost;
+        void Write(FastBufferWriter w)
+        {
+            w.WriteValueSafe(items.Length);
+            foreach (var i in items) w.WriteValueSafe(i);
+            w.WriteValueSafe(groupCredits);
+            w.WriteValueSafe(numberOfItemsInDropship + items.Length);
+        }
+        if (!IsServer)
+        {
+            SendRpc("BuyItems", NetworkManager.ServerClientId, Write);
+            return true;
+        }
         using var writer = new FastBufferWriter(256, Unity.Collections.Allocator.Temp, 65536);
-        writer.WriteValueSafe(items.Length);
-        foreach (var i in items) writer.WriteValueSafe(i);
-        writer.WriteValueSafe(groupCredits);
-        writer.WriteValueSafe(numberOfItemsInDropship + items.Length);
-        if (IsServer)
-            __rpc_handler_4003509079(this, new FastBufferReader(writer.ToArray()),
-                new __RpcParams { Server = { Receive = { SenderClientId = NetworkManager.LocalClientId } } });
-        else
-            NetworkManager.CustomMessagingManager.SendNamedMessage("rpc.BuyItems", NetworkManager.ServerClientId, writer);
+        Write(writer);
+        __rpc_handler_4003509079(this, new FastBufferReader(writer.ToArray()),
+            new __RpcParams { Server = { Receive = { SenderClientId = NetworkManager.LocalClientId } } });
         return true;
     }
 

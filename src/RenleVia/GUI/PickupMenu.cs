@@ -69,7 +69,7 @@ namespace RenleVia
 
             EnsureStyles();
             float guiW = UiKit.BeginScaled();
-            float scale = Screen.height / 1080f;
+            float scale = Screen.width / guiW;
             GUI.depth = -900;
 
             Event e = Event.current;
