@@ -49,9 +49,9 @@ namespace RenleVia
                     round.Terminal.orderedVehicleFromTerminal = 0;
                     Console.WriteLine("Terminal: the Company Cruiser is on its way.");
                     break;
-                case "key": Keyboard.current.Press(Enum.Parse<Key>(words[1], true)); break;
+                case "key": Keyboard.current.Press(Enum.TryParse(words[1], true, out Key key) && key != Key.None ? key : throw new FormatException()); break;
                 case "type": GUI.Type(rest); break;
-                case "click": GUI.Click(int.Parse(words[1])); break;
+                case "click": GUI.Click(int.Parse(words[1])); Engine.Frame(); break;
                 case "screen":
                     foreach (var item in GUI.Screen) Console.WriteLine("  " + item.ToString().Replace("\n", "\n  "));
                     if (round.Player.disableMoveInput) Console.WriteLine("(a screen holds the input: the player can't walk or look around)");
