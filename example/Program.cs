@@ -15,7 +15,9 @@ namespace RenleVia
         public static void Main(string[] args)
         {
             bool host = args.FirstOrDefault() != "join";
-            var round = new Round(Option(args, "--name", host ? "Host" : "Guest"), host, int.Parse(Option(args, "--port", "7777")));
+            Round round;
+            try { round = new Round(Option(args, "--name", host ? "Host" : "Guest"), host, int.Parse(Option(args, "--port", "7777"))); }
+            catch (System.Net.Sockets.SocketException e) { Console.WriteLine(e.Message); Environment.ExitCode = 1; return; }
             Engine.Run(0.2f);
             Console.WriteLine($"Ready as {round.Player.playerUsername} (client {round.Network.LocalClientId}). Actions: {Actions}");
 
@@ -27,7 +29,7 @@ namespace RenleVia
                 Console.WriteLine("> " + line.Trim());
                 if (words[0] == "quit") break;
                 try { Act(round, words, line.Trim().Substring(words[0].Length).Trim()); }
-                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException) { Console.WriteLine("Actions: " + Actions); }
+                catch (Exception e) when (e is FormatException || e is OverflowException || e is IndexOutOfRangeException) { Console.WriteLine("Actions: " + Actions); }
             }
         }
 
@@ -46,7 +48,7 @@ namespace RenleVia
                 case "wait": Engine.Run(float.Parse(words[1], CultureInfo.InvariantCulture)); return;
                 case "terminal": Buy(round, words.Skip(1)); break;
                 case "vehicle":
-                    round.Terminal.orderedVehicleFromTerminal = 0;
+                    round.Terminal.BuyVehicle();
                     Console.WriteLine("Terminal: the Company Cruiser is on its way.");
                     break;
                 case "key": Keyboard.current.Press(Enum.TryParse(words[1], true, out Key key) && key != Key.None ? key : throw new FormatException()); break;

@@ -92,6 +92,7 @@ namespace RenleVia
         /// The ship lands on a moon: the moon's item dropship is created and started.
         public void Land()
         {
+            if (Moon != null) return; // already on a moon
             Moon = new GameObject("Moon");
             var root = new GameObject("ItemShipAnimContainer").transform;
             root.SetParent(Moon.transform, false);

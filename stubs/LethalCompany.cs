@@ -1,5 +1,5 @@
 // Stand-in for Lethal Company's own classes that the mod calls: the round, the terminal and its
-// purchase RPC, the item dropship (landing, leaving, vehicle deliveries), the HUD, the players, the
+// purchase RPCs (items, vehicle), the item dropship (landing, leaving, vehicle deliveries), the HUD, the players, the
 // interact trigger, scan nodes, items and the time of day. What a player would see is printed.
 // Methods the mod patches are kept from being inlined so that the patches take.
 using System.Collections.Generic;
@@ -115,6 +115,7 @@ public class Terminal : NetworkBehaviour
         {
             if (IsServer) __rpc_handler_4003509079(this, reader, new __RpcParams { Server = { Receive = { SenderClientId = sender } } });
         });
+        RegisterRpc("BuyVehicle", (sender, reader) => { if (IsServer) orderedVehicleFromTerminal = 0; });
         // A joining player gets the group's credits.
         if (NetworkManager != null) NetworkManager.OnClientConnectedCallback += (id, name) => SendRpc("SyncGroupCredits", id, w =>
         {
@@ -147,6 +148,13 @@ public class Terminal : NetworkBehaviour
         __rpc_handler_4003509079(this, new FastBufferReader(writer.ToArray()),
             new __RpcParams { Server = { Receive = { SenderClientId = NetworkManager.LocalClientId } } });
         return true;
+    }
+
+    /// The player orders the Company Cruiser; the host's dropship delivers it, so a guest's order goes there.
+    public void BuyVehicle()
+    {
+        if (IsServer) orderedVehicleFromTerminal = 0;
+        else SendRpc("BuyVehicle", NetworkManager.ServerClientId, w => { });
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -14,6 +14,8 @@ namespace RenleVia
             Plugin.Scale.Value = 2f;
             Round.Land();
             Engine.Frame();
+            Round.Land();
+            Assert.Single(Resources.FindObjectsOfTypeAll<ItemDropship>());
 
             var ship = Round.Dropship;
             var model = Locker.Model;

@@ -66,6 +66,9 @@ namespace RenleVia
                 Assert.True(Said("Credits: $15"));
                 Assert.Equal("Bob", Manager.Orders.Last().Buyer);
                 Assert.Equal(15, Round.Terminal.groupCredits);
+
+                guest.StandardInput.WriteLine("vehicle");
+                Until(() => { Thread.Sleep(10); return Round.Terminal.orderedVehicleFromTerminal == 0; }, 30f);
             }
             finally
             {

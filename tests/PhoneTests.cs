@@ -74,6 +74,7 @@ namespace RenleVia
             Assert.Contains("Order #1 placed!", Screen);
             Assert.Equal(new[] { 2, 1 }, Manager.Orders.Single().Items);
             Assert.Equal(Round.StartingCredits - 45, Round.Terminal.groupCredits);
+            Assert.Equal(0, Round.Terminal.numberOfItemsInDropship);
         }
 
         [Fact]

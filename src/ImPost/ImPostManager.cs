@@ -155,7 +155,7 @@ namespace RenleVia
             if (reason == FailReason.None)
             {
                 t.groupCredits -= total;
-                t.SyncGroupCreditsClientRpc(t.groupCredits, -1);
+                t.SyncGroupCreditsClientRpc(t.groupCredits, t.numberOfItemsInDropship);
                 orderId = CreateOrder(items, PlayerName(clientId)).Id;
             }
 
