@@ -436,7 +436,7 @@ namespace RenleVia
 
             if (manager.Parked)
             {
-                ServerCourierTick(manager);
+                ServerCourierTick(manager, terminalBusy);
                 // Make way for a vehicle delivery once the current run is done.
                 if (terminalBusy && !leaving && runDeposits.Count == 0 && Time.time >= runEnd)
                 {
@@ -471,9 +471,9 @@ namespace RenleVia
         }
 
         /// Reports parcels as deposited when their courier reaches the locker, and
-        /// once a run is over sends out the next one: up to five ready orders, each
-        /// to a random free locker.
-        private void ServerCourierTick(ImPostManager manager)
+        /// once a run is over, unless a vehicle waits, sends out the next one: up to
+        /// five ready orders, each to a random free locker.
+        private void ServerCourierTick(ImPostManager manager, bool terminalBusy)
         {
             for (int i = runDeposits.Count - 1; i >= 0; i--)
             {
@@ -484,7 +484,7 @@ namespace RenleVia
                 }
             }
 
-            if (Time.time < runEnd || Time.time < parkedSince + 2f) return;
+            if (terminalBusy || Time.time < runEnd || Time.time < parkedSince + 2f) return;
 
             List<Order> loads = manager.Orders.Where(o =>
                     o.Status == OrderStatus.Ordered && Time.time >= o.ReadyAt)

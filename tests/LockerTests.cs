@@ -106,9 +106,11 @@ namespace RenleVia
         {
             var order = Buy(2);
             Deliver(order);
+            var late = Buy(0);
             Round.Terminal.orderedVehicleFromTerminal = 0;
             Until(() => !Manager.Parked, 30f);
             Assert.Contains("The dropship leaves.", Output);
+            Assert.Equal(OrderStatus.Ordered, late.Status);
 
             Until(() => Round.Dropship.deliveringVehicle && Round.Dropship.shipLanded, 10f);
             var hauler = Round.Dropship.GetComponentsInChildren<Transform>(true).First(t => t.name == "ImPostCargoHauler");

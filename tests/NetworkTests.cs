@@ -31,7 +31,7 @@ namespace RenleVia
         [Fact]
         public void A_joined_player_gets_the_state_and_orders_through_the_host()
         {
-            Buy(2);
+            var order = Buy(2);
             var said = new StringBuilder();
             var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" join --port {port} --name Bob")
             {
@@ -61,11 +61,26 @@ namespace RenleVia
                 guest.StandardInput.WriteLine("key P");
                 Play("Order #1\n  Ordered\n  Ordered by Host", "wait 0.1", "screen");
 
-                guest.StandardInput.WriteLine("click 2\nclick 6\nclick 33");
+                // The guest's game runs on while the host is still to answer.
+                void Act(string actions, string last)
+                {
+                    guest.StandardInput.WriteLine(actions);
+                    for (var clock = Stopwatch.StartNew(); !Said(last); Thread.Sleep(100)) Assert.True(clock.Elapsed.TotalSeconds < 30, "the guest never showed: " + last);
+                }
+                Act("click 2\nclick 6\nclick 33\nscreen", "Sending...");
+                Assert.True(Said("[4] + (disabled)"));
                 Play("Order #2 placed!", "wait 0.1", "screen");
                 Assert.True(Said("Credits: $15"));
                 Assert.Equal("Bob", Manager.Orders.Last().Buyer);
                 Assert.Equal(15, Round.Terminal.groupCredits);
+
+                Round.Land();
+                Deliver(order);
+                Act($"key P\nland\nwait 1\ninteract\ntype {(order.Code == "1111" ? "2222" : "1111")}\nclick 3\nkey Escape\ninteract\ntype {order.Code}\nclick 3\ndone", "> done");
+                Play("Wrong pickup code.", "wait 0.1", "screen");
+                guest.StandardInput.WriteLine($"type {order.Code}\nclick 3");
+                Play($"Locker {order.Locker + 1} is open", "wait 0.1", "screen");
+                Assert.Equal(OrderStatus.PickedUp, order.Status);
 
                 guest.StandardInput.WriteLine("vehicle");
                 Until(() => { Thread.Sleep(10); return Round.Terminal.orderedVehicleFromTerminal == 0; }, 30f);

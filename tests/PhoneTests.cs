@@ -16,6 +16,15 @@ namespace RenleVia
             Assert.Single(Manager.Orders);
             Assert.Empty(Round.Terminal.orderedItemsFromTerminal);
             Assert.Equal(Round.StartingCredits - 45, Round.Terminal.groupCredits);
+
+            var bob = new GameObject("Bob").AddComponent<GameNetcodeStuff.PlayerControllerB>();
+            bob.playerUsername = "Bob";
+            bob.actualClientId = 1;
+            Round.Ship.allPlayerScripts = Round.Ship.allPlayerScripts.Append(bob).ToArray();
+            Round.Terminal.BuyItems(new[] { 0 });
+            Round.Network.CustomMessagingManager.Receive(1, "rpc.BuyItems", new[] { 1, 1, 0, 1 }.SelectMany(System.BitConverter.GetBytes).ToArray());
+            Engine.Frame();
+            Assert.Equal(new[] { "Host", "Bob" }, Manager.Orders.Skip(1).Select(o => o.Buyer));
         }
 
         [Fact]

@@ -34,6 +34,7 @@ internal static class Patches
 
     private static void BuyItemsHandlerPrefix(Unity.Netcode.__RpcParams rpcParams)
     {
+        ImPostManager.Instance?.ConsumeTerminalOrders(); // an earlier sender's items stay their own order
         ImPostManager.LastTerminalBuyer = rpcParams.Server.Receive.SenderClientId;
     }
 

@@ -47,7 +47,7 @@ namespace RenleVia {
     internal static string OrderedBy(string name) => T("Ordered by " + name, "Zam\u00f3wi\u0142(a): " + name);
     internal static string NoSignalShort => T("No signal", "Brak zasi\u0119gu");
     internal static string NoSignalTitle => T("No signal", "Brak zasi\u0119gu");
-    internal static string NoSignalBody => T("There is no signal inside the facility.\nGo outside to check your parcels or order something.", "W plac\u00f3wce nie ma zasi\u0119gu.\nWyj\u015bd\u017a na zewn\u0105trz, \u017ceby sprawdzi\u0107 paczki lub co\u015b zam\u00f3wi\u0107.");
+    internal static string NoSignalBody => T("There is no signal inside the facility.\nGo outside to check your parcels or order something.", "W plac\u00f3wce nie ma zasi\u0119gu.\nWyjd\u017a na zewn\u0105trz, \u017ceby sprawdzi\u0107 paczki lub co\u015b zam\u00f3wi\u0107.");
 
     internal static string Status(OrderStatus status) => status switch {
       OrderStatus.Ordered => T("Ordered", "Zam\u00f3wione"),

@@ -331,6 +331,7 @@ namespace RenleVia
             float innerW = list.width - 16f;
             int totalItems = cart.Values.Sum();
 
+            GUI.enabled = !waitingForBuy; // the cart stays as sent until the answer comes
             shopScroll = GUI.BeginScrollView(list, shopScroll, new Rect(0, 0, innerW, items.Length * 66f), false, false, GUIStyle.none, GUI.skin.verticalScrollbar);
 
             for (int i = 0; i < items.Length; i++)

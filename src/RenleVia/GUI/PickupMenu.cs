@@ -26,7 +26,7 @@ namespace RenleVia
             isOpen = true;
             code = "";
             status = "";
-            waiting = false;
+            waiting = ImPostManager.Instance?.PickupCallback != null; // an answer may still be on its way
         }
 
         internal void Close()
