@@ -1,6 +1,7 @@
 // Stand-in for Lethal Company's own classes that the mod calls: the round, the terminal and its
-// purchase RPCs (items, vehicle), the item dropship (landing, leaving, vehicle deliveries), the HUD, the players, the
-// interact trigger, scan nodes, items and the time of day. What a player would see is printed.
+// purchase RPCs (items, vehicle), the item dropship (landing, leaving, vehicle deliveries), the HUD,
+// the players, the interact trigger, scan nodes, items and the time of day. What a player would see
+// is printed.
 // Methods the mod patches are kept from being inlined so that the patches take.
 using System.Collections.Generic;
 using System.Linq;
