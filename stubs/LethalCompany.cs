@@ -116,7 +116,7 @@ public class Terminal : NetworkBehaviour
         {
             if (IsServer) __rpc_handler_4003509079(this, reader, new __RpcParams { Server = { Receive = { SenderClientId = sender } } });
         });
-        RegisterRpc("BuyVehicle", (sender, reader) => { if (IsServer) orderedVehicleFromTerminal = 0; });
+        RegisterRpc("BuyVehicle", (sender, reader) => { if (IsServer) BuyVehicle(); });
         // A joining player gets the group's credits.
         if (NetworkManager != null) NetworkManager.OnClientConnectedCallback += (id, name) => SendRpc("SyncGroupCredits", id, w =>
         {
