@@ -161,9 +161,9 @@ namespace RenleVia
             rightDoor = parts.Empty(van, "DoorR", new Vector3(1f, 1.45f, -2.32f));
             parts.Box(rightDoor, "Panel", new Vector3(-0.5f, 0f, -0.02f), new Vector3(0.98f, 1.9f, 0.04f), yellow);
             parts.Box(rightDoor, "Window", new Vector3(-0.5f, 0.45f, -0.041f), new Vector3(0.6f, 0.4f, 0.005f), glass);
-            Transform ruler = parts.Empty(rightDoor, "RearText", new Vector3(-0.5f, -0.25f, -0.045f));
-            ruler.localRotation = Quaternion.Euler(0f, 180f, 0f);
-            parts.Text(ruler, "ImPost", Vector3.zero, new Vector2(0.8f, 0.25f), Dark, TextAlignmentOptions.Center, FontStyles.Bold);
+            Transform rearText = parts.Empty(rightDoor, "RearText", new Vector3(-0.5f, -0.25f, -0.045f));
+            rearText.localRotation = Quaternion.Euler(0f, 180f, 0f);
+            parts.Text(rearText, "ImPost", Vector3.zero, new Vector2(0.8f, 0.25f), Dark, TextAlignmentOptions.Center, FontStyles.Bold);
 
             foreach (float sx in new[] { -0.75f, 0.75f })
                 foreach (float sz in new[] { -1.6f, 1.6f })

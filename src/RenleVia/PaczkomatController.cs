@@ -212,23 +212,23 @@ namespace RenleVia
             Material accentMat = Parts.Material(Accent, 0.3f);
             Material darkMat = Parts.Material(new Color(0.07f, 0.07f, 0.07f), 0.1f);
             Material screenMat = Parts.Material(ScreenBlue * 0.4f, 0.8f, ScreenBlue * 8f);
-            Material blackMat = Parts.Material(new Color(DoorThickness, DoorThickness, DoorThickness), Depth);
+            Material blackMat = Parts.Material(new Color(0.02f, 0.02f, 0.02f), 0.7f);
 
-            float moduleWidth = Columns.Length * ModuleWidth;
-            float lockerModuleWidth = moduleWidth + Unit;
-            Parts.Box(model, "Plinth", new Vector3(0f, PlinthHeight / 2f, 0f), new Vector3(lockerModuleWidth - ModuleMargin, PlinthHeight, 0.64f), accentMat);
-            Parts.Box(model, "Body", new Vector3(0f, (PlinthHeight + TotalHeight) / 2f, 0f), new Vector3(lockerModuleWidth, TotalHeight - PlinthHeight, Depth), yellowMat);
-            Parts.Box(model, "Roof", new Vector3(0f, TotalHeight + FrameThickness / 2f, 0f), new Vector3(lockerModuleWidth + 0.06f, FrameThickness, 0.76f), accentMat);
-            Parts.Box(model, "Stripe", new Vector3(0f, CellsTop + FrameThickness + 0.01f, FrontZ + 0.002f), new Vector3(lockerModuleWidth, DoorThickness, 0.004f), accentMat);
+            float gridWidth = Columns.Length * ModuleWidth;
+            float bodyWidth = gridWidth + Unit;
+            Parts.Box(model, "Plinth", new Vector3(0f, PlinthHeight / 2f, 0f), new Vector3(bodyWidth - ModuleMargin, PlinthHeight, 0.64f), accentMat);
+            Parts.Box(model, "Body", new Vector3(0f, (PlinthHeight + TotalHeight) / 2f, 0f), new Vector3(bodyWidth, TotalHeight - PlinthHeight, Depth), yellowMat);
+            Parts.Box(model, "Roof", new Vector3(0f, TotalHeight + FrameThickness / 2f, 0f), new Vector3(bodyWidth + 0.06f, FrameThickness, 0.76f), accentMat);
+            Parts.Box(model, "Stripe", new Vector3(0f, CellsTop + FrameThickness + 0.01f, FrontZ + 0.002f), new Vector3(bodyWidth, 0.02f, 0.004f), accentMat);
 
             // The brand name in the header above the stripe.
-            float textY = CellsTop + FrameThickness + DoorThickness + 0.13f;
+            float textY = CellsTop + FrameThickness + 0.02f + 0.13f;
             Parts.Text(model, "ImPost", new Vector3(0f, textY, FrontZ + 0.003f), new Vector2(1.6f, 0.224f), Accent, TextAlignmentOptions.Center, FontStyles.Bold);
 
             int displayNumber = 1;
             for (int c = 0; c < Columns.Length; c++)
             {
-                float x0 = -moduleWidth / 2f + c * ModuleWidth + ModuleMargin;
+                float x0 = -gridWidth / 2f + c * ModuleWidth + ModuleMargin;
                 float cx = x0 + CellWidth / 2f;
                 float y = CellsBottom;
                 for (int i = 0; i < Columns[c].Length; i++)
@@ -270,7 +270,7 @@ namespace RenleVia
 
             float panelTop = cy + h / 2f;
             float faceZ = FrontZ + 0.01f;
-            Parts.Text(model, L.PanelLabel, new Vector3(cx, panelTop - 0.06f, faceZ + 0.001f), new Vector2(w * ModuleWidth, 0.06f), Yellow, TextAlignmentOptions.Center, FontStyles.Bold);
+            Parts.Text(model, L.PanelLabel, new Vector3(cx, panelTop - 0.06f, faceZ + 0.001f), new Vector2(w * 0.8f, 0.06f), Yellow, TextAlignmentOptions.Center, FontStyles.Bold);
 
             Parts.Box(model, "ScreenFrame", new Vector3(cx, panelTop - 0.27f, faceZ + 0.005f), new Vector3(0.42f, 0.32f, 0.01f), blackMat);
             Parts.Box(model, "Screen", new Vector3(cx, panelTop - 0.27f, faceZ + 0.011f), new Vector3(0.36f, 0.26f, 0.002f), screenMat);
@@ -280,11 +280,11 @@ namespace RenleVia
             {
                 for (int col = 0; col < 3; col++)
                 {
-                    Parts.Box(model, "Key", new Vector3(cx - 0.12f + (col - 1) * 0.045f, keypadTop - row * 0.045f, faceZ + DoorGap), new Vector3(0.035f, 0.035f, 0.016f), blackMat);
+                    Parts.Box(model, "Key", new Vector3(cx - 0.12f + (col - 1) * 0.045f, keypadTop - row * 0.045f, faceZ + 0.008f), new Vector3(0.035f, 0.035f, 0.016f), blackMat);
                 }
             }
 
-            Parts.Box(model, "Scanner", new Vector3(cx + 0.12f, keypadTop - 0.07f, faceZ + 0.015f), new Vector3(0.12f, Unit, FrameThickness), blackMat);
+            Parts.Box(model, "Scanner", new Vector3(cx + 0.12f, keypadTop - 0.07f, faceZ + 0.015f), new Vector3(0.12f, Unit, 0.03f), blackMat);
             Parts.Box(model, "ScannerGlass", new Vector3(cx + 0.12f, keypadTop - 0.07f, faceZ + 0.015f + 0.016f), new Vector3(0.08f, 0.05f, 0.002f), screenMat);
         }
 
@@ -306,7 +306,7 @@ namespace RenleVia
 
             Transform triggerTransform = trigger.transform;
             triggerTransform.SetParent(model, false);
-            triggerTransform.localPosition = new Vector3(panelX, CellsBottom + 0.88f, FrontZ + PlinthHeight);
+            triggerTransform.localPosition = new Vector3(panelX, CellsBottom + 0.88f, FrontZ + 0.15f);
             triggerTransform.localRotation = Quaternion.identity;
             triggerTransform.localScale = Vector3.one;
 
@@ -529,7 +529,7 @@ namespace RenleVia
 
             int parcels = order.Items.Length;
             int perRow = Mathf.Min(parcels, 4);
-            float rowWidth = (CellWidth - PlinthHeight) * shipFactor;
+            float rowWidth = (CellWidth - 0.15f) * shipFactor;
 
             for (int i = 0; i < parcels; i++)
             {
