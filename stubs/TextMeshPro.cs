@@ -26,9 +26,3 @@ namespace TMPro
         public float fontSizeMin, fontSizeMax;
     }
 }
-
-// Unity's UI namespace, which PartBuilder imports (nothing of it is called).
-namespace UnityEngine.UI
-{
-    public class Graphic : Behaviour { }
-}

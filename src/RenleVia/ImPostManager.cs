@@ -313,8 +313,8 @@ namespace RenleVia
             else ImPostNetwork.SendPickup(code);
         }
 
-        internal System.Action<bool, int, FailReason> BuyCallback;
-        internal System.Action<bool, int, FailReason> PickupCallback;
+        internal Action<bool, int, FailReason> BuyCallback;
+        internal Action<bool, int, FailReason> PickupCallback;
 
         internal void OnBuyResult(bool ok, int orderId, FailReason reason)
         {

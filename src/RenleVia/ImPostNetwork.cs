@@ -193,8 +193,7 @@ namespace RenleVia
 
         private static void WriteState(FastBufferWriter writer, ImPostManager manager)
         {
-            var parked = manager.Parked;
-            writer.WriteValueSafe(parked);
+            writer.WriteValueSafe(manager.Parked);
             Order.WriteList(writer, manager.Orders);
         }
 

@@ -25,8 +25,7 @@ namespace RenleVia {
         count = order.Items.Length;
         writer.WriteValueSafe(in count);
         foreach (var item in order.Items) {
-          int copy = item;
-          writer.WriteValueSafe(in copy);
+          writer.WriteValueSafe(in item);
         }
       }
     }

@@ -301,7 +301,7 @@ namespace RenleVia
             if (root.IsChildOf(trigger.transform)) return;
 
             // The trigger goes in front of the column holding the service panel.
-            int panelColumn = System.Array.FindIndex(Columns, col => col.Any(u => u < 0));
+            int panelColumn = Array.FindIndex(Columns, col => col.Any(u => u < 0));
             float panelX = -(Columns.Length * ModuleWidth) / 2f + (Mathf.Max(0, panelColumn) + 0.5f) * ModuleWidth;
 
             Transform triggerTransform = trigger.transform;

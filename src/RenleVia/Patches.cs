@@ -20,7 +20,7 @@ internal static class Patches
         {
             if (!method.Name.StartsWith("__rpc_handler_")) continue;
 
-            var body = HarmonyLib.PatchProcessor.ReadMethodBody(method);
+            var body = PatchProcessor.ReadMethodBody(method);
             if (body.Any(op => op.Value is System.Reflection.MethodInfo m && m == buy))
             {
                 harmony.Patch(method,
@@ -32,7 +32,7 @@ internal static class Patches
         Plugin.Log.LogWarning("Terminal purchase handler not found - terminal orders will show the host as buyer.");
     }
 
-    private static void BuyItemsHandlerPrefix(Unity.Netcode.__RpcParams rpcParams)
+    private static void BuyItemsHandlerPrefix(__RpcParams rpcParams)
     {
         ImPostManager.Instance?.ConsumeTerminalOrders(); // an earlier sender's items stay their own order
         ImPostManager.LastTerminalBuyer = rpcParams.Server.Receive.SenderClientId;
